@@ -14,7 +14,7 @@ namespace Agent
 
         static void Main(string[] args)
         {
-            var temp = AppDomain.CurrentDomain.BaseDirectory + @"temp\";
+            var temp = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "temp") + Path.DirectorySeparatorChar;
             if (!Directory.Exists(temp))
                 Directory.CreateDirectory(temp);
 
@@ -115,9 +115,13 @@ namespace Agent
                 try
                 {
                     var process = new Process();
+                    process.EnableRaisingEvents = true;
                     process.Exited += process_Exited;
 
-                    process.StartInfo = new ProcessStartInfo(filepath);
+                    if (Environment.OSVersion.Platform == PlatformID.Unix)
+                        process.StartInfo = new ProcessStartInfo("xdg-open", "\"" + filepath + "\"");
+                    else
+                        process.StartInfo = new ProcessStartInfo(filepath);
                     process.Start();
                     process.WaitForExit();
                     return true;
@@ -237,7 +241,6 @@ namespace Agent
                 var date = System.IO.File.GetLastWriteTimeUtc(Filepath);
                 if(Modified < date)
                 {
-                    Modified = date;
                     Console.WriteLine(string.Format("{0}: {1} Modified ({2}) ", date, e.Name, e.ChangeType));
                 }
             }
