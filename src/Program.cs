@@ -57,7 +57,10 @@ namespace Agent
                                 if (Upload(Url, Filepath))
                                 { }
                                 else
+                                {
                                     MessageBox.Show("Please contact your system administrator", "File collection failed", MessageBoxButtons.OK);
+                                    return;
+                                }
                             else
                                 MessageBox.Show("File did not open correctly", "File open failed", MessageBoxButtons.OK);
                         else
@@ -81,7 +84,7 @@ namespace Agent
                 {
                     using (var client = new WebClient())
                     {
-                        Filename = client.DownloadString(url + "/lock");
+                        Filename = Path.GetFileName(client.DownloadString(url + "/lock"));
                         IsLocked = Filename != null;
                         return true;
                     }
@@ -122,8 +125,10 @@ namespace Agent
                         process.StartInfo = new ProcessStartInfo("xdg-open", "\"" + filepath + "\"");
                     else
                         process.StartInfo = new ProcessStartInfo(filepath);
-                    process.Start();
-                    process.WaitForExit();
+                    if (process.Start())
+                        process.WaitForExit();
+                    if (Modified >= File.GetLastWriteTimeUtc(filepath))
+                        MessageBox.Show("Click OK when you have finished with the file", "File opened", MessageBoxButtons.OK);
                     return true;
                 }
                 catch (Exception)

@@ -89,9 +89,26 @@ def test_edited_document_is_checked_in(server, tmp_path):
     assert not os.path.exists(os.path.join(os.path.dirname(EXE), 'temp', 'report.txt'))
 
 
+def test_edit_after_the_opener_returns_is_checked_in(server, tmp_path):
+    url, doc = server
+    editor = ('(timeout 30 xdotool search --sync --name "File opened"; echo changed >> "$1"; '
+              'xdotool search --name "File opened" key --window %@ Return) >/dev/null 2>&1 &')
+    agent(['gallatia:' + url], editor=editor, tmp_path=tmp_path)
+    assert doc.read_bytes() == TEXT + b'changed\n'
+
+
+def test_failed_upload_keeps_the_edited_copy(server, tmp_path):
+    url, doc = server
+    agent(['gallatia:' + url], editor='echo changed >> "$1"; rm "%s"' % doc, box='File collection failed', tmp_path=tmp_path)
+    copy = os.path.join(os.path.dirname(EXE), 'temp', 'report.txt')
+    with open(copy, 'rb') as f:
+        assert f.read() == TEXT + b'changed\n'
+    os.remove(copy)
+
+
 def test_unchanged_document_is_not_uploaded(server, tmp_path):
     url, doc = server
-    agent(['gallatia:' + url], editor='exit 0', tmp_path=tmp_path)
+    agent(['gallatia:' + url], editor='exit 0', box='File opened', tmp_path=tmp_path)
     assert os.stat(doc).st_mtime == 1000000000
     assert status(url + '/lock') == 200
 
