@@ -158,8 +158,7 @@ namespace Agent
 
             bool Upload(string url, string filepath)
             {
-                var date = System.IO.File.GetLastWriteTimeUtc(Filepath);
-                if (Modified >= date)
+                if (Modified >= File.GetLastWriteTimeUtc(Filepath))
                     return true;
 
                 Console.WriteLine("Uploading... ");
@@ -167,8 +166,8 @@ namespace Agent
                 {
                     using (var client = new WebClient())
                     {
-                        var respons = client.UploadFile(url, filepath);
-                        Console.WriteLine(Encoding.Default.GetString(respons));
+                        var response = client.UploadFile(url, filepath);
+                        Console.WriteLine(Encoding.Default.GetString(response));
                     }
                     return true;
                 }
@@ -243,7 +242,7 @@ namespace Agent
 
             void file_Changed(object sender, FileSystemEventArgs e)
             {
-                var date = System.IO.File.GetLastWriteTimeUtc(Filepath);
+                var date = File.GetLastWriteTimeUtc(Filepath);
                 if(Modified < date)
                 {
                     Console.WriteLine(string.Format("{0}: {1} Modified ({2}) ", date, e.Name, e.ChangeType));
